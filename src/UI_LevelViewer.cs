@@ -303,6 +303,11 @@ namespace LevelViewer
 
         private void Awake()
         {
+            ConfigFile config = Plugin.instance.Config;
+            _noclipKey = config.Bind("Keys", "Toggle Freecam", KeyCode.V, "Switches the free camera off and on.");
+            _freezeTimeKey = config.Bind("Keys", "Toggle time freeze", KeyCode.G, "Freezes and unfreezes time.");
+            _toggleViewerKey = config.Bind("Keys", "Toggle Viewer", KeyCode.F6, "Hides and shows the viewer window.");
+            _unlockCursorKey = config.Bind("Keys", "Unlock Cursor", KeyCode.F8, "Frees and locks the cursor.");
             controlsText.text =
                 $"{noclipKey} - Toggle Freecam<br>{freezeTimeKey} - Toggle time freeze<br>{toggleViewerKey} - Toggle Viewer<br>{unlockCursorKey} - Unlock Cursor";
             
@@ -482,6 +487,7 @@ namespace LevelViewer
                 subRegionScriptJunk.GetComponentInChildren<TMP_Text>().text = everythingName;
 
                 Transform subRegionContent = subRegionGameObject.transform.Find("subregionholder");
+                subRegionScriptJunk.onClick.AddListener(() => Event_ToggleActivation(subRegionContent.gameObject));
                 List<M_Level> levelList = CL_AssetManager.GetFullCombinedAssetDatabase().levelAssets.Select(x => x.level).ToList();
                 
                 foreach (M_Level level in levelList)
@@ -503,6 +509,7 @@ namespace LevelViewer
                     subRegionScriptJunk.GetComponentInChildren<TMP_Text>().text = subRegion.name;
 
                     Transform subRegionContent = subRegionGameObject.transform.Find("subregionholder");
+                    subRegionScriptJunk.onClick.AddListener(() => Event_ToggleActivation(subRegionContent.gameObject));
                     var referenceList = subRegion.subregions.SelectMany(x => x.levelGroups)
                         .SelectMany(x => x.levelReferences)
                         .Select(x => x.level)
