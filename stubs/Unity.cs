@@ -167,7 +167,7 @@ namespace UnityEngine
         public Vector3 position;
         public Quaternion rotation = Quaternion.identity;
 
-        public Transform parent { get => parentTransform; set => SetParent(value); }
+        public Transform parent => parentTransform;
         public Vector3 forward => rotation * new Vector3(0, 0, 1);
 
         public void SetParent(Transform parent)
