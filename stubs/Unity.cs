@@ -253,8 +253,9 @@ namespace UnityEngine
 
         public static Vector3 operator *(Quaternion q, Vector3 v)
         {
-            Vector3 t = Cross(new Vector3(q.x, q.y, q.z), v) * 2;
-            return v + t * q.w + Cross(new Vector3(q.x, q.y, q.z), t);
+            var axis = new Vector3(q.x, q.y, q.z);
+            Vector3 t = Cross(axis, v) * 2;
+            return v + t * q.w + Cross(axis, t);
         }
 
         private static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);

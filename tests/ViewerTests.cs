@@ -16,6 +16,7 @@ public class ViewerTests
     private static UI_LevelViewer Viewer => UI_LevelViewer.instance;
     private static Transform Level => WorldLoader.instance.transform.Cast<Transform>().Single();
     private static bool ItemPanelShown => Viewer.itemInfoText.transform.parent.gameObject.activeSelf;
+    private static bool LevelPanelShown => Viewer.levelInfoText.transform.parent.gameObject.activeSelf;
 
     public ViewerTests() => Host.Start();
 
@@ -115,10 +116,10 @@ public class ViewerTests
     {
         Host.Command("mouse 400 727");
         Assert.Contains(DrawingManager.onScreen.commands, c => c.shape == "Cross" && c.color.Equals(Color.red) && c.position.x == -6);
-        Assert.True(ItemPanelShown && !Viewer.levelInfoText.transform.parent.gameObject.activeSelf);
+        Assert.True(ItemPanelShown && !LevelPanelShown);
         Assert.Equal("Food Bar\nChance: 40.00%", Viewer.itemInfoText.text);
         Host.Command("mouse 0 0");
-        Assert.True(!ItemPanelShown && Viewer.levelInfoText.transform.parent.gameObject.activeSelf);
+        Assert.True(!ItemPanelShown && LevelPanelShown);
     }
 
     [Fact]
@@ -140,7 +141,7 @@ public class ViewerTests
         ENT_Player player = ENT_Player.playerObject;
         Transform freecam = CL_GameManager.gMan.transform.Find("CinemaCamera");
         Host.Command("F6");
-        Assert.False(Viewer.windowContent.activeSelf || Viewer.levelInfoText.transform.parent.gameObject.activeSelf);
+        Assert.False(Viewer.windowContent.activeSelf || LevelPanelShown);
         Host.Command("F6");
         Assert.True(Viewer.windowContent.activeSelf);
         Host.Command("F8");
