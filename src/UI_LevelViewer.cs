@@ -81,6 +81,7 @@ namespace LevelViewer
         public void Event_DenizenToggleChanged()
         {
             if (startDenizens == null) return;
+            startDenizens.RemoveWhere(denizen => denizen == null);
             foreach (var denizen in startDenizens)
             {
                 denizen.gameObject.SetActive(allowDenizenSpawnsToggle.isOn);
@@ -612,7 +613,7 @@ namespace LevelViewer
                 AddCached(new Tuple<Func<bool>, GameObject>(() => DrawEntityByID(__instance), __instance.gameObject));
                 // The marker is registered first, so an ID spawner of a denizen is still shown
                 // even when its Start is skipped because denizen spawning is off.
-                if (CL_AssetManager.GetAssetGameObject(__instance.idToSpawn, __instance.customDatabase).GetComponent<Denizen>() && !instance.allowDenizenSpawnsToggle.isOn) return false;
+                if (CL_AssetManager.GetAssetGameObject(__instance.idToSpawn, __instance.customDatabase)?.GetComponent<Denizen>() && !instance.allowDenizenSpawnsToggle.isOn) return false;
                 return true;
             }
             [HarmonyPatch(typeof(UT_SpawnEntityByID), "Spawn"), HarmonyPrefix]
