@@ -233,7 +233,7 @@ public class ENT_Player : MonoBehaviour
     public static ENT_Player playerObject;
     public Camera cam;
     public List<Hand> hands = new();
-    public bool noclip, godMode, cameraLocked;
+    public bool noclip, godMode;
 
     public Transform camTransform => cam.transform;
 
@@ -241,8 +241,8 @@ public class ENT_Player : MonoBehaviour
 
     public void Teleport(Vector3 position) => transform.position = camTransform.position = position;
     public void SetGodMode(bool value) => godMode = value;
-    public void LockCamera() => cameraLocked = true;
-    public void UnlockCamera() => cameraLocked = false;
+    public void LockCamera() { }
+    public void UnlockCamera() { }
 
     public class Hand
     {
