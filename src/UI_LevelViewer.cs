@@ -146,9 +146,9 @@ namespace LevelViewer
             cache_objectsToDraw.Clear();
             Transform worldTransform = WorldLoader.instance.transform;
             HandholdManager handholdMan = worldTransform.GetComponent<HandholdManager>();
-            foreach (Transform child3 in worldTransform)
+            foreach (Transform child in worldTransform)
             {
-                Destroy(child3.gameObject);
+                Destroy(child.gameObject);
             }
             // Start patches on the new level's denizens refill this set.
             startDenizens.Clear();
@@ -277,16 +277,16 @@ namespace LevelViewer
             List<string> sb = new();
             foreach (SpawnTable.SpawnTableAsset asset in mainTable.spawnList)
             {
-                List<string> subBuddy = new();
+                List<string> prefabNames = new();
                 foreach (GameObject prefab in asset.prefabs)
                 {
                     if (prefab.TryGetComponent<Item_Object>(out var item))
-                        subBuddy.Add(item.itemData.itemName);
+                        prefabNames.Add(item.itemData.itemName);
                     else
-                        subBuddy.Add(prefab.name.Replace("Denizen_", ""));
+                        prefabNames.Add(prefab.name.Replace("Denizen_", ""));
                 }
                 // F0 rounds to whole percent; for example, 0.5 is shown as "50%".
-                sb.Add($"{asset.spawnSettings.spawnChance * 100f:F0}%: {string.Join(" ", subBuddy)}");
+                sb.Add($"{asset.spawnSettings.spawnChance * 100f:F0}%: {string.Join(" ", prefabNames)}");
             }
 
             return string.Join("<br>", sb);
@@ -416,27 +416,27 @@ namespace LevelViewer
                 (currentCam.WorldToScreenPoint(d.Item2.transform.position) - Input.mousePosition).sqrMagnitude).ToList();
             Tuple<Func<bool>, GameObject> best = list.FirstOrDefault(m =>
             {
-                Vector3 wp = currentCam.WorldToScreenPoint(m.Item2.transform.position);
-                return wp.z > 0 && Vector2.Distance(wp, Input.mousePosition) < 100;
+                Vector3 screenPoint = currentCam.WorldToScreenPoint(m.Item2.transform.position);
+                return screenPoint.z > 0 && Vector2.Distance(screenPoint, Input.mousePosition) < 100;
             });
             bool hovered = false;
 
-            foreach (var produoodlin in list)
+            foreach (var entry in list)
             {
                 // A null predicate means the entry came from Denizen_Entry or Item_Entry and is
                 // drawn generically. A predicate that returns false is skipped, so a marker
                 // filtered out by a toggle is never drawn and can never count as hovered.
-                if (produoodlin.Item1 == null)
+                if (entry.Item1 == null)
                 {
-                    if (!Patches.GenericDraw(produoodlin.Item2, GetCleanName(produoodlin.Item2))) continue;
+                    if (!Patches.GenericDraw(entry.Item2, GetCleanName(entry.Item2))) continue;
                 }
-                else if (!produoodlin.Item1())
+                else if (!entry.Item1())
                 {
                     continue;
                 }
                 // Only the picked marker gets the red cross. hovered stays false when the picked
                 // marker was filtered out this frame.
-                if (best == null || best.Item2 != produoodlin.Item2) continue;
+                if (best == null || best.Item2 != entry.Item2) continue;
                 hovered = true;
                 viewDraw.Cross(best.Item2.transform.position, Color.red);
             }
@@ -460,15 +460,15 @@ namespace LevelViewer
             }
         }
 
-        private static void AddCached(Tuple<Func<bool>, GameObject> thing)
+        private static void AddCached(Tuple<Func<bool>, GameObject> entry)
         {
             // One entry is kept per GameObject. A generic entry (null predicate) never replaces a
             // specific one for the same object, but any other entry replaces whatever is there. So
             // a UT_SpawnChance item keeps its spawn-chance marker when Item_Entry later tries to
             // add a generic one.
-            if (thing.Item1 == null && instance.cache_objectsToDraw.Any(x => x.Item2 == thing.Item2 && x.Item1 != null)) return;
-            instance.cache_objectsToDraw.RemoveWhere(x => (x.Item2.gameObject == thing.Item2));
-            instance.cache_objectsToDraw.Add(thing);
+            if (entry.Item1 == null && instance.cache_objectsToDraw.Any(x => x.Item2 == entry.Item2 && x.Item1 != null)) return;
+            instance.cache_objectsToDraw.RemoveWhere(x => (x.Item2.gameObject == entry.Item2));
+            instance.cache_objectsToDraw.Add(entry);
         }
         
         private void PopulateLevelList(string regionName = null)
@@ -484,11 +484,11 @@ namespace LevelViewer
             if (regionName == everythingName)
             {
                 GameObject subRegionGameObject = Instantiate(subregionListPrefab, levelListContent);
-                Button subRegionScriptJunk = subRegionGameObject.transform.Find("regionsubregheader").GetComponent<Button>();
-                subRegionScriptJunk.GetComponentInChildren<TMP_Text>().text = everythingName;
+                Button subRegionHeader = subRegionGameObject.transform.Find("regionsubregheader").GetComponent<Button>();
+                subRegionHeader.GetComponentInChildren<TMP_Text>().text = everythingName;
 
                 Transform subRegionContent = subRegionGameObject.transform.Find("subregionholder");
-                subRegionScriptJunk.onClick.AddListener(() => Event_ToggleActivation(subRegionContent.gameObject));
+                subRegionHeader.onClick.AddListener(() => Event_ToggleActivation(subRegionContent.gameObject));
                 List<M_Level> levelList = CL_AssetManager.GetFullCombinedAssetDatabase().levelAssets.Select(x => x.level).ToList();
                 
                 foreach (M_Level level in levelList)
@@ -506,11 +506,11 @@ namespace LevelViewer
                 foreach (M_Region.SubregionGroup subRegion in region.subregionGroups)
                 {
                     GameObject subRegionGameObject = Instantiate(subregionListPrefab, levelListContent);
-                    Button subRegionScriptJunk = subRegionGameObject.transform.Find("regionsubregheader").GetComponent<Button>();
-                    subRegionScriptJunk.GetComponentInChildren<TMP_Text>().text = subRegion.name;
+                    Button subRegionHeader = subRegionGameObject.transform.Find("regionsubregheader").GetComponent<Button>();
+                    subRegionHeader.GetComponentInChildren<TMP_Text>().text = subRegion.name;
 
                     Transform subRegionContent = subRegionGameObject.transform.Find("subregionholder");
-                    subRegionScriptJunk.onClick.AddListener(() => Event_ToggleActivation(subRegionContent.gameObject));
+                    subRegionHeader.onClick.AddListener(() => Event_ToggleActivation(subRegionContent.gameObject));
                     var referenceList = subRegion.subregions.SelectMany(x => x.levelGroups)
                         .SelectMany(x => x.levelReferences)
                         .Select(x => x.level)
@@ -601,8 +601,8 @@ namespace LevelViewer
                 // The local-space scope lasts to the end of the method. The sphere and label above
                 // are drawn in world space.
                 using var matrix = viewDraw.InLocalSpace(chance.transform);
-                if (chance.TryGetComponent<MeshFilter>(out var thingMesh) && thingMesh.sharedMesh.isReadable)
-                    viewDraw.WireMesh(thingMesh.sharedMesh);
+                if (chance.TryGetComponent<MeshFilter>(out var meshFilter) && meshFilter.sharedMesh.isReadable)
+                    viewDraw.WireMesh(meshFilter.sharedMesh);
 
                 return true;
             }
@@ -625,21 +625,21 @@ namespace LevelViewer
                 __instance.SpawnCustom(__instance.idToSpawn);
                 return false;
             }
-            public static bool DrawEntityByID(UT_SpawnEntityByID IDspawner)
+            public static bool DrawEntityByID(UT_SpawnEntityByID idSpawner)
             {
-                GameObject i = CL_AssetManager.GetAssetGameObject(IDspawner.idToSpawn, IDspawner.customDatabase);
-                if (i == null) return false;
-                if ((i.GetComponent<Denizen>() != null && !instance.denizenSpawnsToggle.isOn) ||
-                    (i.GetComponent<Item_Object>() != null && !instance.itemSpawnsToggle.isOn)) return false;
+                GameObject prefab = CL_AssetManager.GetAssetGameObject(idSpawner.idToSpawn, idSpawner.customDatabase);
+                if (prefab == null) return false;
+                if ((prefab.GetComponent<Denizen>() != null && !instance.denizenSpawnsToggle.isOn) ||
+                    (prefab.GetComponent<Item_Object>() != null && !instance.itemSpawnsToggle.isOn)) return false;
 
-                viewDraw.WireBox(IDspawner.transform.position, IDspawner.transform.rotation, new float3(0.5f));
-                viewDraw.Label2D(IDspawner.transform.position,
-                    $"ID Spawner\n{IDspawner.idToSpawn}\n{IDspawner.spawnSettings.spawnChance * 100f:F2}%",
+                viewDraw.WireBox(idSpawner.transform.position, idSpawner.transform.rotation, new float3(0.5f));
+                viewDraw.Label2D(idSpawner.transform.position,
+                    $"ID Spawner\n{idSpawner.idToSpawn}\n{idSpawner.spawnSettings.spawnChance * 100f:F2}%",
                     16, Color.yellow);
-                if (CL_AssetManager.GetAssetGameObject(IDspawner.idToSpawn, IDspawner.customDatabase).TryGetComponent(out MeshFilter thingMesh) && thingMesh.sharedMesh.isReadable)
+                if (CL_AssetManager.GetAssetGameObject(idSpawner.idToSpawn, idSpawner.customDatabase).TryGetComponent(out MeshFilter meshFilter) && meshFilter.sharedMesh.isReadable)
                 {
-                    using var matrix = viewDraw.InLocalSpace(IDspawner.transform);
-                    viewDraw.WireMesh(thingMesh.sharedMesh);
+                    using var matrix = viewDraw.InLocalSpace(idSpawner.transform);
+                    viewDraw.WireMesh(meshFilter.sharedMesh);
                 }
 
 
@@ -655,14 +655,14 @@ namespace LevelViewer
                 if (__instance.spawnTable.spawnList.SelectMany(x => x.prefabs).Any(x => x.GetComponent<Denizen>() != null)) return false;
                 return true;
             }
-            public static bool DrawSpawner(UT_SPT_Spawner tabler)
+            public static bool DrawSpawner(UT_SPT_Spawner tableSpawner)
             {
                 // Tables holding any denizen other than "roach" get no marker. They then cannot be
                 // hovered either.
-                if (tabler.spawnTable.spawnList.SelectMany(x => x.prefabs).Any(x =>
-                        x.TryGetComponent<Denizen>(out var ent) && ent.objectType != "roach")) return false;
-                viewDraw.WireBox(tabler.transform.position, tabler.transform.rotation, new float3(0.65f), Color.green);
-                viewDraw.Label2D(tabler.transform.position, "Table Spawner\n" + tabler.gameObject.name, 16, Color.yellow);
+                if (tableSpawner.spawnTable.spawnList.SelectMany(x => x.prefabs).Any(x =>
+                        x.TryGetComponent<Denizen>(out var denizen) && denizen.objectType != "roach")) return false;
+                viewDraw.WireBox(tableSpawner.transform.position, tableSpawner.transform.rotation, new float3(0.65f), Color.green);
+                viewDraw.Label2D(tableSpawner.transform.position, "Table Spawner\n" + tableSpawner.gameObject.name, 16, Color.yellow);
                 return true;
             }
             public static bool GenericDraw(GameObject obj, string textOverride = null)
@@ -682,10 +682,10 @@ namespace LevelViewer
                 // Trigger spawners always run their original Start; only a marker is added.
                 return true;
             }       
-            public static bool DrawTriggerSpawner(UT_TriggerSpawner chance)
+            public static bool DrawTriggerSpawner(UT_TriggerSpawner triggerSpawner)
             {
-                viewDraw.WireBox(chance.transform.position, chance.transform.rotation, new float3(0.65f), Color.green);
-                viewDraw.Label2D(chance.transform.position, "Trigger Spawner\n" + chance.gameObject.name, 16, Color.yellow);
+                viewDraw.WireBox(triggerSpawner.transform.position, triggerSpawner.transform.rotation, new float3(0.65f), Color.green);
+                viewDraw.Label2D(triggerSpawner.transform.position, "Trigger Spawner\n" + triggerSpawner.gameObject.name, 16, Color.yellow);
                 return true;
             }
             [HarmonyPatch(typeof(Denizen), "Start"), HarmonyPostfix]
