@@ -54,11 +54,11 @@ namespace LevelViewer
         /// </summary>
         public static Drawing.CommandBuilder viewDraw;
 
-        private ConfigEntry<KeyCode> _noclipKey = null!, _toggleViewerKey = null!, _unlockCursorKey = null!, _freezeTimeKey = null!;
+        private ConfigEntry<KeyCode> _freecamKey = null!, _toggleViewerKey = null!, _unlockCursorKey = null!, _freezeTimeKey = null!;
         /// <summary>
         /// Used when no config entry is bound.
         /// </summary>
-        private KeyCode noclipKey => _noclipKey == null ? KeyCode.V : _noclipKey.Value;
+        private KeyCode freecamKey => _freecamKey == null ? KeyCode.V : _freecamKey.Value;
         private KeyCode toggleViewerKey => _toggleViewerKey == null ? KeyCode.F6 : _toggleViewerKey.Value;
         private KeyCode unlockCursorKey => _unlockCursorKey == null ? KeyCode.F8 : _unlockCursorKey.Value;
         private KeyCode freezeTimeKey => _freezeTimeKey == null ? KeyCode.G : _freezeTimeKey.Value;
@@ -305,12 +305,12 @@ namespace LevelViewer
         private void Awake()
         {
             ConfigFile config = Plugin.instance.Config;
-            _noclipKey = config.Bind("Keys", "Toggle Freecam", KeyCode.V, "Switches the free camera off and on.");
+            _freecamKey = config.Bind("Keys", "Toggle Freecam", KeyCode.V, "Switches the free camera off and on.");
             _freezeTimeKey = config.Bind("Keys", "Toggle time freeze", KeyCode.G, "Freezes and unfreezes time.");
             _toggleViewerKey = config.Bind("Keys", "Toggle Viewer", KeyCode.F6, "Hides and shows the viewer window.");
             _unlockCursorKey = config.Bind("Keys", "Unlock Cursor", KeyCode.F8, "Frees and locks the cursor.");
             controlsText.text =
-                $"{noclipKey} - Toggle Freecam<br>{freezeTimeKey} - Toggle time freeze<br>{toggleViewerKey} - Toggle Viewer<br>{unlockCursorKey} - Unlock Cursor";
+                $"{freecamKey} - Toggle Freecam<br>{freezeTimeKey} - Toggle time freeze<br>{toggleViewerKey} - Toggle Viewer<br>{unlockCursorKey} - Unlock Cursor";
             
             viewDraw = Drawing.DrawingManager.GetBuilder(true);
             instance = this;
@@ -387,7 +387,7 @@ namespace LevelViewer
                 }
             }
 
-            if (Input.GetKeyDown(noclipKey))
+            if (Input.GetKeyDown(freecamKey))
             {
                 SetFreecam(!CL_GameManager.gMan.freecam);
             }
