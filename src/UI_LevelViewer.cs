@@ -364,7 +364,7 @@ namespace LevelViewer
             {
                 // windowContent's state decides the new state for it and all its siblings, so they
                 // always end up matching.
-                bool currentState = windowContent.gameObject.activeSelf;
+                bool currentState = windowContent.activeSelf;
                 foreach (Transform child in windowContent.transform.parent)
                 {
                     child.gameObject.SetActive(!currentState);
@@ -373,7 +373,7 @@ namespace LevelViewer
             if (Input.GetKeyDown(unlockCursorKey))
             {
                 // A locked cursor, or a dead player, takes the unlock branch.
-                if (!(Cursor.lockState == CursorLockMode.Locked) && !CL_GameManager.isDead())
+                if (Cursor.lockState != CursorLockMode.Locked && !CL_GameManager.isDead())
                 {
                     Cursor.lockState = CursorLockMode.Locked;
                     CL_GameManager.showCursor = false;
@@ -448,7 +448,7 @@ namespace LevelViewer
             }
             else
             {
-                if (best != null & hovered)
+                if (best != null && hovered)
                 {
                     if (levelInfoText.transform.parent.gameObject.activeSelf)
                     {
@@ -467,7 +467,7 @@ namespace LevelViewer
             // a UT_SpawnChance item keeps its spawn-chance marker when Item_Entry later tries to
             // add a generic one.
             if (entry.Item1 == null && instance.cache_objectsToDraw.Any(x => x.Item2 == entry.Item2 && x.Item1 != null)) return;
-            instance.cache_objectsToDraw.RemoveWhere(x => (x.Item2.gameObject == entry.Item2));
+            instance.cache_objectsToDraw.RemoveWhere(x => x.Item2 == entry.Item2);
             instance.cache_objectsToDraw.Add(entry);
         }
         
@@ -636,7 +636,7 @@ namespace LevelViewer
                 viewDraw.Label2D(idSpawner.transform.position,
                     $"ID Spawner\n{idSpawner.idToSpawn}\n{idSpawner.spawnSettings.spawnChance * 100f:F2}%",
                     16, Color.yellow);
-                if (CL_AssetManager.GetAssetGameObject(idSpawner.idToSpawn, idSpawner.customDatabase).TryGetComponent(out MeshFilter meshFilter) && meshFilter.sharedMesh.isReadable)
+                if (prefab.TryGetComponent(out MeshFilter meshFilter) && meshFilter.sharedMesh.isReadable)
                 {
                     using var matrix = viewDraw.InLocalSpace(idSpawner.transform);
                     viewDraw.WireMesh(meshFilter.sharedMesh);
