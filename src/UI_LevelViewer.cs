@@ -511,17 +511,11 @@ namespace LevelViewer
 
                     Transform subRegionContent = subRegionGameObject.transform.Find("subregionholder");
                     subRegionHeader.onClick.AddListener(() => Event_ToggleActivation(subRegionContent.gameObject));
-                    var referenceList = subRegion.subregions.SelectMany(x => x.levelGroups)
+                    var levelList = subRegion.subregions.SelectMany(x => x.levelGroups)
                         .SelectMany(x => x.levelReferences)
                         .Select(x => x.level)
                         .ToList();
-                    var regularList = subRegion.subregions.SelectMany(x => x.levelGroups)
-                        .SelectMany(x => x.levelReferences)
-                        .Select(x => x.level)
-                        .ToList();
-                    var intersection = new HashSet<M_Level>(regularList.Intersect(referenceList));
-                    regularList.AddRange(referenceList.Where(item => !intersection.Contains(item)));
-                    foreach (M_Level level in regularList)
+                    foreach (M_Level level in levelList)
                     {
                         Button newButton = Instantiate(levelButtonPrefab, subRegionContent).GetComponent<Button>();
                         newButton.GetComponentInChildren<TMP_Text>().text = GetLevelName(level);
